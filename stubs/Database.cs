@@ -1,0 +1,100 @@
+// Stand-in for Enterprise Library's Data Access block (Microsoft.Practices.EnterpriseLibrary.Data,
+// not served by NuGet here) on top of SQL Server, which can't run here. It keeps the members the
+// project calls and hands the work to PostgreSQL through Npgsql; the commands it returns carry
+// text that TSqlToPostgres has already rewritten from T-SQL, so callers may run them directly.
+using System;
+using System.Data;
+using System.Data.Common;
+using System.Globalization;
+using Npgsql;
+using NpgsqlTypes;
+
+namespace Microsoft.Practices.EnterpriseLibrary.Data
+{
+    public class Database
+    {
+        private readonly string connectionString;
+
+        public Database(string connectionString)
+        {
+            this.connectionString = connectionString;
+        }
+
+        public DbConnection CreateConnection()
+        {
+            return new NpgsqlConnection(connectionString);
+        }
+
+        public DbCommand GetSqlStringCommand(string query)
+        {
+            return new NpgsqlCommand(TSqlToPostgres.Translate(query));
+        }
+
+        /// <summary>
+        /// Runs a PostgreSQL procedure with CALL; Npgsql passes the parameters as named
+        /// arguments, so one the caller leaves out takes its default.
+        /// </summary>
+        public DbCommand GetStoredProcCommand(string storedProcedureName)
+        {
+            return new NpgsqlCommand(storedProcedureName.ToLowerInvariant()) { CommandType = CommandType.StoredProcedure };
+        }
+
+        /// <summary>
+        /// Names match the T-SQL placeholders with or without '@' and in any case. The value goes
+        /// as untyped text, so PostgreSQL converts it to what the statement needs, as T-SQL does.
+        /// </summary>
+        public void AddInParameter(DbCommand command, string name, DbType dbType, object value)
+        {
+            var parameter = new NpgsqlParameter(name.TrimStart('@').ToLowerInvariant(), NpgsqlDbType.Unknown);
+            if (value == null || value == DBNull.Value)
+                parameter.Value = DBNull.Value;
+            else if (dbType == DbType.Boolean || value is bool)
+                parameter.Value = Convert.ToBoolean(value, CultureInfo.InvariantCulture) ? "1" : "0";
+            else if (value is DateTime time)
+                parameter.Value = time.ToString("yyyy-MM-dd HH:mm:ss.ffffff", CultureInfo.InvariantCulture);
+            else
+                parameter.Value = Convert.ToString(value, CultureInfo.InvariantCulture);
+            command.Parameters.Add(parameter);
+        }
+
+        public DataSet ExecuteDataSet(DbCommand command)
+        {
+            return Run(command, c =>
+            {
+                var ds = new DataSet();
+                new NpgsqlDataAdapter((NpgsqlCommand)c).Fill(ds);
+                return ds;
+            });
+        }
+
+        public int ExecuteNonQuery(DbCommand command)
+        {
+            return Run(command, c => c.ExecuteNonQuery());
+        }
+
+        public object ExecuteScalar(DbCommand command)
+        {
+            return Run(command, c => c.ExecuteScalar());
+        }
+
+        /// <summary>A command with no connection of its own gets one for this call.</summary>
+        private T Run<T>(DbCommand command, Func<DbCommand, T> action)
+        {
+            if (command.Connection != null)
+                return action(command);
+            using (DbConnection conn = CreateConnection())
+            {
+                conn.Open();
+                command.Connection = conn;
+                try
+                {
+                    return action(command);
+                }
+                finally
+                {
+                    command.Connection = null;
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,50 @@
+-- Part of the SQL Server stand-in: the T-SQL functions, operators and implicit conversions that
+-- the product's SQL relies on, in PostgreSQL's own terms. Loaded (as a superuser, for the casts)
+-- before db/schema.sql.
+
+-- ISNULL(a, b): the first argument unless it is NULL; mixed types meet in their common type, or
+-- as text where one side is character data.
+CREATE OR REPLACE FUNCTION isnull(anycompatible, anycompatible) RETURNS anycompatible
+    LANGUAGE sql IMMUTABLE AS 'SELECT COALESCE($1, $2)';
+CREATE OR REPLACE FUNCTION isnull(text, numeric) RETURNS text
+    LANGUAGE sql IMMUTABLE AS 'SELECT COALESCE($1, $2::text)';
+
+CREATE OR REPLACE FUNCTION getdate() RETURNS timestamp
+    LANGUAGE sql STABLE AS 'SELECT LOCALTIMESTAMP';
+
+-- LEN leaves trailing blanks out.
+CREATE OR REPLACE FUNCTION len(text) RETURNS int
+    LANGUAGE sql IMMUTABLE AS 'SELECT length(rtrim($1))';
+
+CREATE OR REPLACE FUNCTION stuff(text, int, int, text) RETURNS text
+    LANGUAGE sql IMMUTABLE AS 'SELECT overlay($1 placing $4 from $2 for $3)';
+
+-- String concatenation with +.
+CREATE OR REPLACE FUNCTION tsql_concat(text, text) RETURNS text
+    LANGUAGE sql IMMUTABLE AS 'SELECT $1 || $2';
+DROP OPERATOR IF EXISTS + (text, text);
+CREATE OPERATOR + (LEFTARG = text, RIGHTARG = text, FUNCTION = tsql_concat);
+
+-- Character data compared with numbers is converted to the number, as T-SQL does.
+CREATE OR REPLACE FUNCTION tsql_eq(text, numeric) RETURNS boolean
+    LANGUAGE sql IMMUTABLE AS 'SELECT $1::numeric = $2';
+CREATE OR REPLACE FUNCTION tsql_eq(numeric, text) RETURNS boolean
+    LANGUAGE sql IMMUTABLE AS 'SELECT $1 = $2::numeric';
+DROP OPERATOR IF EXISTS = (text, numeric);
+DROP OPERATOR IF EXISTS = (numeric, text);
+CREATE OPERATOR = (LEFTARG = text, RIGHTARG = numeric, FUNCTION = tsql_eq);
+CREATE OPERATOR = (LEFTARG = numeric, RIGHTARG = text, FUNCTION = tsql_eq);
+
+-- Character data assigned to number and time columns (INSERT ... SELECT, UPDATE ... SET).
+DO $$
+DECLARE
+    source text;
+    target text;
+BEGIN
+    FOREACH source IN ARRAY ARRAY['text', 'character varying'] LOOP
+        FOREACH target IN ARRAY ARRAY['smallint', 'integer', 'bigint', 'numeric', 'timestamp without time zone'] LOOP
+            EXECUTE format('DROP CAST IF EXISTS (%s AS %s)', source, target);
+            EXECUTE format('CREATE CAST (%s AS %s) WITH INOUT AS ASSIGNMENT', source, target);
+        END LOOP;
+    END LOOP;
+END $$;
