@@ -80,10 +80,6 @@ namespace Microsoft.Practices.EnterpriseLibrary.Data
                 {
                     case TSqlTokenType.QuotedIdentifier:
                         return Quote(t.Text.Substring(1, t.Text.Length - 2).Replace("]]", "]"));
-                    case TSqlTokenType.Identifier:
-                        // A function name stays bare, so PostgreSQL folds it like any function.
-                        int n = Next(i);
-                        return n < tokens.Count && tokens[n].TokenType == TSqlTokenType.LeftParenthesis ? t.Text : Quote(t.Text);
                     case TSqlTokenType.Variable:
                         return t.Text.ToLowerInvariant();
                     case TSqlTokenType.UnicodeStringLiteral:
@@ -96,6 +92,17 @@ namespace Microsoft.Practices.EnterpriseLibrary.Data
                     default:
                         return t.Text;
                 }
+            }
+
+            /// <summary>
+            /// Names become lower-case quoted names, matching PostgreSQL's folded ones; a function
+            /// name stays bare, and so do keywords, which are not Identifier nodes.
+            /// </summary>
+            public override void ExplicitVisit(Identifier node)
+            {
+                int next = Next(node.LastTokenIndex);
+                if (next >= tokens.Count || tokens[next].TokenType != TSqlTokenType.LeftParenthesis)
+                    text[node.FirstTokenIndex] = Quote(node.Value);
             }
 
             public override void ExplicitVisit(NamedTableReference node)

@@ -6,7 +6,9 @@
 -- as text where one side is character data.
 CREATE OR REPLACE FUNCTION isnull(anycompatible, anycompatible) RETURNS anycompatible
     LANGUAGE sql IMMUTABLE AS 'SELECT COALESCE($1, $2)';
-CREATE OR REPLACE FUNCTION isnull(text, numeric) RETURNS text
+CREATE OR REPLACE FUNCTION isnull(text, text) RETURNS text
+    LANGUAGE sql IMMUTABLE AS 'SELECT COALESCE($1, $2)';
+CREATE OR REPLACE FUNCTION isnull(text, integer) RETURNS text
     LANGUAGE sql IMMUTABLE AS 'SELECT COALESCE($1, $2::text)';
 
 CREATE OR REPLACE FUNCTION getdate() RETURNS timestamp
