@@ -95,14 +95,19 @@ namespace Microsoft.Practices.EnterpriseLibrary.Data
             }
 
             /// <summary>
-            /// Names become lower-case quoted names, matching PostgreSQL's folded ones; a function
-            /// name stays bare, and so do keywords, which are not Identifier nodes.
+            /// Names become lower-case quoted names, matching PostgreSQL's folded ones; keywords are
+            /// not Identifier nodes and stay as they are.
             /// </summary>
             public override void ExplicitVisit(Identifier node)
             {
-                int next = Next(node.LastTokenIndex);
-                if (next >= tokens.Count || tokens[next].TokenType != TSqlTokenType.LeftParenthesis)
-                    text[node.FirstTokenIndex] = Quote(node.Value);
+                text[node.FirstTokenIndex] = Quote(node.Value);
+            }
+
+            /// <summary>A function name stays bare, so PostgreSQL folds it like any function.</summary>
+            public override void ExplicitVisit(FunctionCall node)
+            {
+                base.ExplicitVisit(node);
+                text[node.FunctionName.FirstTokenIndex] = node.FunctionName.Value;
             }
 
             public override void ExplicitVisit(NamedTableReference node)

@@ -28,14 +28,21 @@ DROP OPERATOR IF EXISTS + (text, text);
 CREATE OPERATOR + (LEFTARG = text, RIGHTARG = text, FUNCTION = tsql_concat);
 
 -- Character data compared with numbers is converted to the number, as T-SQL does.
-CREATE OR REPLACE FUNCTION tsql_eq(text, numeric) RETURNS boolean
-    LANGUAGE sql IMMUTABLE AS 'SELECT $1::numeric = $2';
-CREATE OR REPLACE FUNCTION tsql_eq(numeric, text) RETURNS boolean
-    LANGUAGE sql IMMUTABLE AS 'SELECT $1 = $2::numeric';
-DROP OPERATOR IF EXISTS = (text, numeric);
-DROP OPERATOR IF EXISTS = (numeric, text);
-CREATE OPERATOR = (LEFTARG = text, RIGHTARG = numeric, FUNCTION = tsql_eq);
-CREATE OPERATOR = (LEFTARG = numeric, RIGHTARG = text, FUNCTION = tsql_eq);
+DO $$
+DECLARE
+    op text;
+    name text;
+BEGIN
+    FOREACH op IN ARRAY ARRAY['=', '<>', '<', '<=', '>', '>='] LOOP
+        name := 'tsql_cmp_' || md5(op);
+        EXECUTE format('CREATE OR REPLACE FUNCTION %I(text, numeric) RETURNS boolean LANGUAGE sql IMMUTABLE AS %L', name, 'SELECT $1::numeric ' || op || ' $2');
+        EXECUTE format('CREATE OR REPLACE FUNCTION %I(numeric, text) RETURNS boolean LANGUAGE sql IMMUTABLE AS %L', name, 'SELECT $1 ' || op || ' $2::numeric');
+        EXECUTE format('DROP OPERATOR IF EXISTS %s (text, numeric)', op);
+        EXECUTE format('DROP OPERATOR IF EXISTS %s (numeric, text)', op);
+        EXECUTE format('CREATE OPERATOR %s (LEFTARG = text, RIGHTARG = numeric, FUNCTION = %I)', op, name);
+        EXECUTE format('CREATE OPERATOR %s (LEFTARG = numeric, RIGHTARG = text, FUNCTION = %I)', op, name);
+    END LOOP;
+END $$;
 
 -- Character data assigned to number and time columns (INSERT ... SELECT, UPDATE ... SET).
 DO $$
