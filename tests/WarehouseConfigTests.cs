@@ -154,3 +154,23 @@ namespace Torvoza.Kingshop.Dal.Tests
         }
     }
 }
+
+namespace Torvoza.Kingshop.Dal.Tests
+{
+    public class ResultErrorTests
+    {
+        /// <summary>A condition table without its Data column makes each find fail inside its own catch.</summary>
+        [Fact]
+        public void FindsGiveCode500OnAFailingCondition()
+        {
+            var broken = new DataSet();
+            broken.Tables.Add(Db.Table("ID", new object[] { "KSCustomer_ID" }));
+            Assert.Equal(-500, new KS2_OnlineWarehouseGoodsConfig().FindOnlineWarehouseGoodsConfig(broken).Code);
+            Assert.Equal(-500, new KS2_OnlineWarehouseGoodsConfigByYouzanFusionCabin().FindOnlineWarehouseGoodsConfig(broken).Code);
+            Assert.Equal(-500, new NewDal.KS2_OnlineGoods().GetSpecialPlatformOnlineGoods(broken).Code);
+            Assert.Equal(-500, new NewDal.KS2_OnlineGoods().PostOnlineGoodsSettingFind(broken).Code);
+            Assert.Equal(-500, new KS2_OnlineWarehouseGoodsConfig().CheckImportOnlineWarehouseGoodsConfig(Db.Table("x", new object[] { "1" })).Code);
+            Assert.Equal(-500, new KS2_OnlineWarehouseGoodsConfigByYouzanFusionCabin().CheckImportOnlineWarehouseGoodsConfig(Db.Table("x", new object[] { "1" })).Code);
+        }
+    }
+}
