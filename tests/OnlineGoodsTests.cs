@@ -35,6 +35,7 @@ namespace Torvoza.Kingshop.Dal.Tests
                 dr["GoodsStatus"] = r.Length > 5 ? r[5] : "instock";
                 dr["CanAutoOnSale"] = 1;
                 dr["IsFenxiao"] = 0;
+                dr["Long"] = "0";
                 dt.Rows.Add(dr);
             }
             return dt;
@@ -68,6 +69,7 @@ namespace Torvoza.Kingshop.Dal.Tests
             Assert.Equal("W1:10:instock,W5:1:instock", Listed("K1"));
             Assert.Equal(new object[] { 7, -1 }, Db.Query("SELECT lastsyncquantity FROM ks2_onlinegoods WHERE kscustomer_id = 'K1' ORDER BY webbarcodenum").Rows.Cast<DataRow>().Select(r => r[0]));
             Assert.Equal("W1:6:instock", Listed("K2"));
+            Assert.Equal("0", Db.Scalar("SELECT long FROM ks2_onlinegoods WHERE kscustomer_id = 'K1' AND webbarcodenum = 'W1'"));
         }
 
         [Fact]

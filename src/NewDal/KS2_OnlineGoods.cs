@@ -364,10 +364,10 @@ namespace Torvoza.Kingshop.NewDal
             // An optional column is inserted only if it exists in the table and the caller
             // supplied it. The insert and select lists must be built from the same condition so
             // the columns stay aligned.
-            if (OnlineGoodsExistColumn.Count(s => s.Value && dtOnLineGoods.Columns.Contains(s.Key)) > 0)
+            if (OnlineGoodsExistColumn.Count(s => s.Value && dtOnLineGoods.Columns.Contains(s.Key.Trim('[', ']'))) > 0)
             {
                 sb.Append(",");
-                sb.AppendLine(string.Join(",", OnlineGoodsExistColumn.Where(s => s.Value && dtOnLineGoods.Columns.Contains(s.Key)).Select(s => s.Key)));
+                sb.AppendLine(string.Join(",", OnlineGoodsExistColumn.Where(s => s.Value && dtOnLineGoods.Columns.Contains(s.Key.Trim('[', ']'))).Select(s => s.Key)));
             }
 
                 sb.AppendLine("                            )");
@@ -381,10 +381,10 @@ namespace Torvoza.Kingshop.NewDal
             {
                 sb.AppendLine(",Properties");
             }
-            if (OnlineGoodsExistColumn.Count(s => s.Value && dtOnLineGoods.Columns.Contains(s.Key)) > 0)
+            if (OnlineGoodsExistColumn.Count(s => s.Value && dtOnLineGoods.Columns.Contains(s.Key.Trim('[', ']'))) > 0)
             {
                 sb.Append(",");
-                sb.AppendLine(string.Join(",", OnlineGoodsExistColumn.Where(s => s.Value && dtOnLineGoods.Columns.Contains(s.Key)).Select(s => s.Key)));
+                sb.AppendLine(string.Join(",", OnlineGoodsExistColumn.Where(s => s.Value && dtOnLineGoods.Columns.Contains(s.Key.Trim('[', ']'))).Select(s => s.Key)));
             }
             sb.AppendLine("FROM " + tbOnLineGoods);
             using (dbCmd = db.GetSqlStringCommand(sb.ToString()))
