@@ -82,8 +82,6 @@ namespace Microsoft.Practices.EnterpriseLibrary.Data
                         return Quote(t.Text.Substring(1, t.Text.Length - 2).Replace("]]", "]"));
                     case TSqlTokenType.Variable:
                         return t.Text.ToLowerInvariant();
-                    case TSqlTokenType.UnicodeStringLiteral:
-                        return t.Text.Substring(1);
                     case TSqlTokenType.SingleLineComment:
                     case TSqlTokenType.MultilineComment:
                         return " ";
@@ -125,17 +123,12 @@ namespace Microsoft.Practices.EnterpriseLibrary.Data
             {
                 base.ExplicitVisit(node);
                 string name = node.Name.BaseIdentifier.Value.ToLowerInvariant();
-                string mapped = name switch
+                text[node.Name.FirstTokenIndex] = name switch
                 {
-                    "datetime" or "smalldatetime" or "datetime2" => "timestamp",
+                    "datetime" => "timestamp",
                     "bit" => "int",
-                    "tinyint" => "smallint",
-                    "nvarchar" => "varchar",
-                    "nchar" => "char",
-                    "money" => "numeric",
                     _ => name,
                 };
-                text[node.Name.FirstTokenIndex] = mapped;
             }
 
             public override void ExplicitVisit(CastCall node)

@@ -51,7 +51,7 @@ DECLARE
     target text;
 BEGIN
     FOREACH source IN ARRAY ARRAY['text', 'character varying'] LOOP
-        FOREACH target IN ARRAY ARRAY['smallint', 'integer', 'bigint', 'numeric', 'timestamp without time zone'] LOOP
+        FOREACH target IN ARRAY ARRAY['integer', 'numeric', 'timestamp without time zone'] LOOP
             EXECUTE format('DROP CAST IF EXISTS (%s AS %s)', source, target);
             EXECUTE format('CREATE CAST (%s AS %s) WITH INOUT AS ASSIGNMENT', source, target);
         END LOOP;

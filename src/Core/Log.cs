@@ -16,7 +16,7 @@ namespace Torvoza.Core
 
         private static readonly object fileLock = new object();
 
-        public static string LogFile
+        private static string LogFile
         {
             get { return Path.Combine(AppContext.BaseDirectory, "Torvoza.Kingshop.log"); }
         }
