@@ -78,8 +78,6 @@ namespace Microsoft.Practices.EnterpriseLibrary.Data
                 TSqlParserToken t = tokens[i];
                 switch (t.TokenType)
                 {
-                    case TSqlTokenType.QuotedIdentifier:
-                        return Quote(t.Text.Substring(1, t.Text.Length - 2).Replace("]]", "]"));
                     case TSqlTokenType.Variable:
                         return t.Text.ToLowerInvariant();
                     case TSqlTokenType.SingleLineComment:
