@@ -239,7 +239,7 @@ namespace Microsoft.Practices.EnterpriseLibrary.Data
             {
                 string name = ((NamedTableReference)target).SchemaObject.BaseIdentifier.Value;
                 NamedTableReference match = Tables(from.TableReferences).First(t =>
-                    string.Equals(t.Alias?.Value ?? t.SchemaObject.BaseIdentifier.Value, name, StringComparison.OrdinalIgnoreCase)
+                    string.Equals(t.Alias?.Value, name, StringComparison.OrdinalIgnoreCase)
                     || string.Equals(t.SchemaObject.BaseIdentifier.Value, name, StringComparison.OrdinalIgnoreCase));
                 join = "\"__t\".ctid = " + Quote(match.Alias?.Value ?? match.SchemaObject.BaseIdentifier.Value) + ".ctid";
                 return Text(match.SchemaObject) + " AS \"__t\"";
@@ -253,9 +253,6 @@ namespace Microsoft.Practices.EnterpriseLibrary.Data
                         yield return named;
                     else if (reference is JoinTableReference join)
                         foreach (NamedTableReference t in Tables(new[] { join.FirstTableReference, join.SecondTableReference }))
-                            yield return t;
-                    else if (reference is JoinParenthesisTableReference parenthesis)
-                        foreach (NamedTableReference t in Tables(new[] { parenthesis.Join }))
                             yield return t;
                 }
             }
