@@ -36,12 +36,7 @@ namespace Torvoza.Common.Dal
         public static void CreateClusteredIndex(Database db, DbConnection conn, StringBuilder sb, string tableName, string columnName)
         {
             sb.Length = 0;
-            sb.AppendLine("CREATE CLUSTERED INDEX [IX_" + tableName + "] ON [" + tableName + "]([" + columnName + "])");
-            using (DbCommand cmd = db.GetSqlStringCommand(sb.ToString()))
-            {
-                cmd.Connection = conn;
-                cmd.ExecuteNonQuery();
-            }
+            DatabaseService.CreateIndex(db, conn, null, tableName, columnName, "IX_" + tableName, true);
         }
 
         public static int ExecuteNonQueryForLog(DbCommand cmd)
