@@ -12,7 +12,7 @@ CREATE TABLE GoodsSize (Goods_No varchar(50), SizeIndex int, Size varchar(20), P
 CREATE TABLE DictBrand (Brand varchar(50) PRIMARY KEY, BrandCode varchar(50));
 CREATE TABLE DictCategory (Category varchar(50) PRIMARY KEY, CategoryCode varchar(50));
 CREATE VIEW vGoodsColor AS
-    SELECT DISTINCT b.Goods_No, b.ColorID, c.Color FROM BarCode b LEFT JOIN Color c ON c.ColorID = b.ColorID;
+    SELECT DISTINCT b.Goods_No, b.ColorID, c.Color FROM BarCode b JOIN Color c ON c.ColorID = b.ColorID;
 CREATE VIEW vGoodsColorLong AS
     SELECT DISTINCT Goods_No, ColorID, Long FROM BarCode;
 

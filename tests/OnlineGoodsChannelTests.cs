@@ -244,7 +244,8 @@ namespace Torvoza.Kingshop.Dal.Tests
         [Fact]
         public void GetPostOnLineGoodsData_UsesChannelThenPlatformThenDefaultFields()
         {
-            DataTable byDefault = goods.getPostOnLineGoodsData("K2", Barcodes("B3", "B1"));
+            Db.Exec("INSERT INTO barcode VALUES ('B9','G1','09','0','S')");
+            DataTable byDefault = goods.getPostOnLineGoodsData("K2", Barcodes("B3", "B1", "B9"));
             Assert.Equal("1/B1/G1/01/M/99.00,2/B3/G2/02/M/199.00", string.Join(",", byDefault.Rows.Cast<DataRow>().Select(r => string.Join("/", r.ItemArray))));
 
             Db.Exec("INSERT INTO ks2_goodsinfouploadbase VALUES (50,'条码','Barcode',1,1),(50,'品牌','Brand',0,2)");
@@ -297,6 +298,7 @@ namespace Torvoza.Kingshop.Dal.Tests
             Assert.Equal("B1/已同步/M,B2/未同步/L,B3/未同步/M,B4/未同步/M", Find("KSCustomer_ID", "K2"));
             Assert.Equal("B1/已同步/0M", Find("KSCustomer_ID", "K2", "IsSucceed", "1", "IsMergeSizeLong", "1"));
             Assert.Equal("B2/未同步/L", Find("KSCustomer_ID", "K2", "IsSucceed", "0", "Barcode", "2"));
+            Assert.Equal("B3/未同步/M", Find("KSCustomer_ID", "K2", "Barcode", "3"));
             var condition = Db.Condition("KSCustomer_ID", "K2");
             condition.Tables.Add(Db.Table("Goods_No", new object[] { "G2" }));
             condition.Tables[1].TableName = "Goods";
