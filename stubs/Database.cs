@@ -13,6 +13,8 @@ namespace Microsoft.Practices.EnterpriseLibrary.Data
 {
     public class Database
     {
+        private static readonly object tablesLock = new object();
+        private static bool tablesRead;
         private readonly string connectionString;
 
         public Database(string connectionString)
@@ -27,7 +29,31 @@ namespace Microsoft.Practices.EnterpriseLibrary.Data
 
         public DbCommand GetSqlStringCommand(string query)
         {
-            return new NpgsqlCommand(TSqlToPostgres.Translate(query));
+            ReadTables();
+            return TSqlToPostgres.Command(query);
+        }
+
+        /// <summary>
+        /// Once: the spelling of the tables' columns, which tsql.sql's event trigger keeps as
+        /// their comments, so that SELECT * names them as the CREATE TABLE did.
+        /// </summary>
+        private void ReadTables()
+        {
+            lock (tablesLock)
+            {
+                if (tablesRead)
+                    return;
+                using (DbConnection conn = CreateConnection())
+                {
+                    conn.Open();
+                    using (var command = new NpgsqlCommand("SELECT c.relname, d.description FROM pg_description d JOIN pg_class c ON c.oid = d.objoid"
+                        + " WHERE d.classoid = 'pg_class'::regclass AND d.objsubid > 0", (NpgsqlConnection)conn))
+                    using (NpgsqlDataReader reader = command.ExecuteReader())
+                        while (reader.Read())
+                            TSqlToPostgres.AddColumn(reader.GetString(0), reader.GetString(1));
+                }
+                tablesRead = true;
+            }
         }
 
         /// <summary>
@@ -63,6 +89,7 @@ namespace Microsoft.Practices.EnterpriseLibrary.Data
             {
                 var ds = new DataSet();
                 new NpgsqlDataAdapter((NpgsqlCommand)c).Fill(ds);
+                TSqlToPostgres.SpellColumns(c, ds);
                 return ds;
             });
         }

@@ -1,18 +1,60 @@
 // Part of the SQL Server stand-in: rewrites a T-SQL batch into PostgreSQL. The batch is parsed
 // with ScriptDom, which splits it into statements and gives typed tokens and the syntax tree;
 // each statement is rewritten from those. What PostgreSQL can do itself (ISNULL, GETDATE, text +
-// text, T-SQL's implicit conversions) lives in tsql.sql, loaded before the schema.
+// text, T-SQL's implicit conversions) lives in tsql.sql, loaded before the schema. Names are
+// quoted in lower case; result columns get back the spelling that the T-SQL gave them.
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Data;
+using System.Data.Common;
 using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using Microsoft.SqlServer.TransactSql.ScriptDom;
+using Npgsql;
 
 namespace Microsoft.Practices.EnterpriseLibrary.Data
 {
     public static class TSqlToPostgres
     {
-        public static string Translate(string tsql)
+        /// <summary>The columns of each table, by lower-case table name, spelled as they were created.</summary>
+        private static readonly ConcurrentDictionary<string, Dictionary<string, string>> tableColumns = new ConcurrentDictionary<string, Dictionary<string, string>>();
+
+        /// <summary>Each command's result columns as its SELECTs spell them, one entry a SELECT.</summary>
+        private static readonly ConditionalWeakTable<DbCommand, List<Dictionary<string, string>>> resultColumns = new ConditionalWeakTable<DbCommand, List<Dictionary<string, string>>>();
+
+        public static DbCommand Command(string tsql)
+        {
+            var command = new NpgsqlCommand(Translate(tsql, out List<Dictionary<string, string>> results));
+            resultColumns.Add(command, results);
+            return command;
+        }
+
+        /// <summary>Records a column's spelling in a table that the T-SQL did not create.</summary>
+        public static void AddColumn(string table, string column) =>
+            tableColumns.GetOrAdd(table.ToLowerInvariant(), _ => Names()).TryAdd(column, column);
+
+        /// <summary>Gives the columns of a filled result the spelling of the command's T-SQL.</summary>
+        public static void SpellColumns(DbCommand command, DataSet ds)
+        {
+            if (!resultColumns.TryGetValue(command, out List<Dictionary<string, string>> results))
+                return;
+            for (int i = 0; i < ds.Tables.Count && i < results.Count; i++)
+                foreach (DataColumn column in ds.Tables[i].Columns)
+                {
+                    // The adapter numbers a name that repeats: goods_no, goods_no1.
+                    string bare = column.ColumnName.TrimEnd("0123456789".ToCharArray());
+                    if (results[i].TryGetValue(column.ColumnName, out string name))
+                        column.ColumnName = name;
+                    else if (results[i].TryGetValue(bare, out name))
+                        column.ColumnName = name + column.ColumnName.Substring(bare.Length);
+                }
+        }
+
+        private static Dictionary<string, string> Names() => new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+
+        private static string Translate(string tsql, out List<Dictionary<string, string>> results)
         {
             var parser = new TSql160Parser(true);
             TSqlFragment fragment = parser.Parse(new StringReader(tsql), out IList<ParseError> errors);
@@ -20,6 +62,7 @@ namespace Microsoft.Practices.EnterpriseLibrary.Data
                 throw new ArgumentException("T-SQL parse error: " + errors[0].Message + " (line " + errors[0].Line + ")\n" + tsql);
             var rewriter = new Rewriter(fragment.ScriptTokenStream);
             fragment.Accept(rewriter);
+            results = rewriter.Results;
             var statements = ((TSqlScript)fragment).Batches.SelectMany(b => b.Statements)
                 .Select(s => rewriter.Text(s).Trim());
             return string.Join(";\n", statements);
@@ -34,6 +77,8 @@ namespace Microsoft.Practices.EnterpriseLibrary.Data
         {
             private readonly IList<TSqlParserToken> tokens;
             private readonly string[] text;
+
+            public readonly List<Dictionary<string, string>> Results = new List<Dictionary<string, string>>();
 
             public Rewriter(IList<TSqlParserToken> tokens)
             {
@@ -169,8 +214,11 @@ namespace Microsoft.Practices.EnterpriseLibrary.Data
             public override void ExplicitVisit(SelectStatement node)
             {
                 base.ExplicitVisit(node);
-                if (node.Into != null)
+                if (node.Into == null)
+                    Results.Add(Columns(node.QueryExpression));
+                else
                 {
+                    tableColumns[node.Into.BaseIdentifier.Value.ToLowerInvariant()] = Columns(node.QueryExpression);
                     // SELECT ... INTO #t makes a temp table that lives as long as the connection.
                     string table = Text(node.Into);
                     Replace(Previous(node.Into.FirstTokenIndex, TSqlTokenType.Into), node.Into.LastTokenIndex, " ");
@@ -181,6 +229,10 @@ namespace Microsoft.Practices.EnterpriseLibrary.Data
             public override void ExplicitVisit(CreateTableStatement node)
             {
                 base.ExplicitVisit(node);
+                Dictionary<string, string> columns = Names();
+                foreach (ColumnDefinition column in node.Definition.ColumnDefinitions)
+                    columns.TryAdd(column.ColumnIdentifier.Value, column.ColumnIdentifier.Value);
+                tableColumns[node.SchemaObjectName.BaseIdentifier.Value.ToLowerInvariant()] = columns;
                 if (IsTemp(node.SchemaObjectName))
                     text[node.FirstTokenIndex] += " TEMP";
             }
@@ -243,6 +295,36 @@ namespace Microsoft.Practices.EnterpriseLibrary.Data
                     || string.Equals(t.SchemaObject.BaseIdentifier.Value, name, StringComparison.OrdinalIgnoreCase));
                 join = "\"__t\".ctid = " + Quote(match.Alias?.Value ?? match.SchemaObject.BaseIdentifier.Value) + ".ctid";
                 return Text(match.SchemaObject) + " AS \"__t\"";
+            }
+
+            /// <summary>
+            /// A query's columns as T-SQL names them: by alias, by the column referred to, and for
+            /// * by the columns of the tables it stands for; a UNION takes its first query's.
+            /// </summary>
+            private static Dictionary<string, string> Columns(QueryExpression query)
+            {
+                while (!(query is QuerySpecification))
+                    query = query is BinaryQueryExpression union ? union.FirstQueryExpression : ((QueryParenthesisExpression)query).QueryExpression;
+                var spec = (QuerySpecification)query;
+                Dictionary<string, string> columns = Names();
+                foreach (SelectElement element in spec.SelectElements)
+                {
+                    if (element is SelectScalarExpression scalar)
+                    {
+                        string name = scalar.ColumnName?.Value ?? (scalar.Expression as ColumnReferenceExpression)?.MultiPartIdentifier?.Identifiers.Last().Value;
+                        if (name != null)
+                            columns.TryAdd(name, name);
+                        continue;
+                    }
+                    string qualifier = ((SelectStarExpression)element).Qualifier?.Identifiers.Last().Value;
+                    IEnumerable<NamedTableReference> tables = spec.FromClause == null ? Enumerable.Empty<NamedTableReference>() : Tables(spec.FromClause.TableReferences);
+                    foreach (NamedTableReference table in tables.Where(t => qualifier == null
+                        || string.Equals(t.Alias?.Value ?? t.SchemaObject.BaseIdentifier.Value, qualifier, StringComparison.OrdinalIgnoreCase)))
+                        if (tableColumns.TryGetValue(table.SchemaObject.BaseIdentifier.Value.ToLowerInvariant(), out Dictionary<string, string> tableNames))
+                            foreach (string name in tableNames.Values)
+                                columns.TryAdd(name, name);
+                }
+                return columns;
             }
 
             private static IEnumerable<NamedTableReference> Tables(IEnumerable<TableReference> references)

@@ -57,3 +57,22 @@ BEGIN
         END LOOP;
     END LOOP;
 END $$;
+
+-- SQL Server keeps each column's name as its CREATE TABLE spells it; PostgreSQL folds it. A new
+-- table's columns keep that spelling as their comment, from which the stand-in names the columns
+-- of SELECT *.
+CREATE OR REPLACE FUNCTION tsql_keep_spelling() RETURNS event_trigger LANGUAGE plpgsql AS $$
+DECLARE
+    a record;
+BEGIN
+    FOR a IN SELECT c.objid, t.attname FROM pg_event_trigger_ddl_commands() c
+             JOIN pg_class r ON r.oid = c.objid AND r.relkind = 'r' AND r.relpersistence <> 't'
+             JOIN pg_attribute t ON t.attrelid = c.objid AND t.attnum > 0
+             WHERE c.classid = 'pg_class'::regclass LOOP
+        EXECUTE format('COMMENT ON COLUMN %s.%I IS %L', a.objid::regclass, a.attname,
+            (regexp_match(current_query(), '[(,]\s*"?(' || a.attname || ')\M', 'i'))[1]);
+    END LOOP;
+END $$;
+DROP EVENT TRIGGER IF EXISTS tsql_keep_spelling;
+CREATE EVENT TRIGGER tsql_keep_spelling ON ddl_command_end WHEN TAG IN ('CREATE TABLE')
+    EXECUTE FUNCTION tsql_keep_spelling();

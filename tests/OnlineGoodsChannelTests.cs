@@ -29,6 +29,7 @@ namespace Torvoza.Kingshop.Dal.Tests
         {
             DataTable dt = goods.CreateO2oOnlineGoodsTB();
             Assert.Equal("KS2_O2oOnlineGoods", dt.TableName);
+            Assert.Equal("O2oCustomerID", dt.Columns[0].ColumnName);
             Db.Exec("INSERT INTO ks2_o2oonlinegoods (o2ocustomerid, barcode) VALUES ('O1','OLD'),('O2','B2')");
             dt.Rows.Add(dt.NewRow());
             dt.Rows[0]["O2oCustomerID"] = "O1";

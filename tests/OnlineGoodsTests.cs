@@ -258,7 +258,9 @@ namespace Torvoza.Kingshop.Dal.Tests
         public void GetOnLineGoods_GivesTheChannelsListings()
         {
             SeedListings();
-            Assert.Equal(new[] { "W1", "W2", "W3" }, goods.GetOnLineGoods("K1").Select("", "WebBarcodeNum").Select(r => (string)r["WebBarcodeNum"]));
+            DataTable dt = goods.GetOnLineGoods("K1");
+            Assert.Equal(new[] { "W1", "W2", "W3" }, dt.Select("", "WebBarcodeNum").Select(r => (string)r["WebBarcodeNum"]));
+            Assert.Equal("Barcode,WebBarcodeNum,WebGoodsNum,WebGoods_Name,WebGoods_No,KSCustomer_ID", string.Join(",", dt.Columns.Cast<DataColumn>().Select(c => c.ColumnName)));
         }
     }
 }

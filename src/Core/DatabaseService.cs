@@ -115,6 +115,7 @@ namespace Torvoza.Core
                 adapter.MissingSchemaAction = MissingSchemaAction.AddWithKey;
                 DataSet ds = new DataSet();
                 adapter.Fill(ds);
+                TSqlToPostgres.SpellColumns(cmd, ds);
                 return ds;
             }
         }
