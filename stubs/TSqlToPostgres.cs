@@ -290,9 +290,7 @@ namespace Microsoft.Practices.EnterpriseLibrary.Data
             private string SelfJoin(TableReference target, FromClause from, out string join)
             {
                 string name = ((NamedTableReference)target).SchemaObject.BaseIdentifier.Value;
-                NamedTableReference match = Tables(from.TableReferences).First(t =>
-                    string.Equals(t.Alias?.Value, name, StringComparison.OrdinalIgnoreCase)
-                    || string.Equals(t.SchemaObject.BaseIdentifier.Value, name, StringComparison.OrdinalIgnoreCase));
+                NamedTableReference match = Tables(from.TableReferences).First(t => Named(t, name));
                 join = "\"__t\".ctid = " + Quote(match.Alias?.Value ?? match.SchemaObject.BaseIdentifier.Value) + ".ctid";
                 return Text(match.SchemaObject) + " AS \"__t\"";
             }
@@ -318,14 +316,18 @@ namespace Microsoft.Practices.EnterpriseLibrary.Data
                     }
                     string qualifier = ((SelectStarExpression)element).Qualifier?.Identifiers.Last().Value;
                     IEnumerable<NamedTableReference> tables = spec.FromClause == null ? Enumerable.Empty<NamedTableReference>() : Tables(spec.FromClause.TableReferences);
-                    foreach (NamedTableReference table in tables.Where(t => qualifier == null
-                        || string.Equals(t.Alias?.Value ?? t.SchemaObject.BaseIdentifier.Value, qualifier, StringComparison.OrdinalIgnoreCase)))
+                    foreach (NamedTableReference table in tables.Where(t => qualifier == null || Named(t, qualifier)))
                         if (tableColumns.TryGetValue(table.SchemaObject.BaseIdentifier.Value.ToLowerInvariant(), out Dictionary<string, string> tableNames))
                             foreach (string name in tableNames.Values)
                                 columns.TryAdd(name, name);
                 }
                 return columns;
             }
+
+            /// <summary>Whether a FROM entry goes by this name, as its alias or its table's.</summary>
+            private static bool Named(NamedTableReference table, string name) =>
+                string.Equals(table.Alias?.Value, name, StringComparison.OrdinalIgnoreCase)
+                || string.Equals(table.SchemaObject.BaseIdentifier.Value, name, StringComparison.OrdinalIgnoreCase);
 
             private static IEnumerable<NamedTableReference> Tables(IEnumerable<TableReference> references)
             {
