@@ -112,10 +112,10 @@ namespace Torvoza.Kingshop.Dal.Tests
             Db.Exec(@"INSERT INTO ks2_multipointonlinegoods (kscustomer_id,onlinearea_id,webgoodsnum,webbarcodenum,webquantity,lastsyncquantity)
                 VALUES ('K1','A1','N1','B1',1,7),('K1','A1','N1','B2',1,7),('K1','A2','N1','B1',1,7)");
             Assert.True(goods.SaveMultiPointOnlineGoods(MultiPoint(new object[] { "K1", "A1", "", "B1", 5 }, new object[] { "K1", "A1", "N1", "B2", 0, "delete" }), false));
-            Assert.Equal("K1/A1/B1/B1/5/,K1/A1/N1/B1/1/7,K1/A2/N1/B1/1/7", MultiPointRows());
+            Assert.Equal("K1/A1/B1/B1/5/-1,K1/A1/N1/B1/1/7,K1/A2/N1/B1/1/7", MultiPointRows());
 
             goods.SaveMultiPointOnlineGoods(MultiPoint(new object[] { "K1", "A1", "N1", "B1", 9 }), true);
-            Assert.Equal("K1/A1/N1/B1/9/,K1/A2/N1/B1/1/7", MultiPointRows());
+            Assert.Equal("K1/A1/N1/B1/9/7,K1/A2/N1/B1/1/7", MultiPointRows());
         }
 
         [Fact]

@@ -201,6 +201,10 @@ namespace Torvoza.Kingshop.Dal.Tests
             DataTable dt = goods.FindOnLineGoods(Db.Condition("KSCustomer_ID", "K1", "userNo", "u1"), null).Tables["KS2_OnlineGoods"];
             Assert.Equal(new[] { "B1/7.0/True/在库", "B2/2.0/True/在库", "B3/4.0/True/在售" },
                 dt.Select("", "Barcode").Select(r => r["Barcode"] + "/" + Convert.ToDecimal(r["ActualUsableStockNum"]).ToString("0.0") + "/" + r["IsSyncStock"] + "/" + r["GoodsStatusCN"]));
+
+            DataTable two = goods.FindOnLineGoods(Db.Condition("KSCustomer_ID", "K1,K2", "userNo", "admin"), null).Tables[0];
+            Assert.Equal(new[] { "K1/B1/7", "K1/B2/2", "K1/B3/4", "K2/B1/7" },
+                two.Select("", "KSCustomer_ID, Barcode").Select(r => string.Format("{0}/{1}/{2:0}", r["KSCustomer_ID"], r["Barcode"], r["ActualUsableStockNum"])));
         }
 
         [Fact]

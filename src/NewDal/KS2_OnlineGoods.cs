@@ -1057,8 +1057,7 @@ namespace Torvoza.Kingshop.NewDal
                     string tbRowSizeQtyFinal = DatabaseService.NewTempTableName();
                     sb.Length = 0;
                     // All rows get the whole customer list string as KSCustomer_ID. The barcode
-                    // filter below compares it with single customer IDs, so it matches only when
-                    // exactly one customer was selected.
+                    // filter below keeps the barcodes of the listings found.
                     sb.AppendLine("SELECT @KSCustomerIDList AS KSCustomer_ID,[StockID],[StockType],Goods_No,ColorID,Long," + Torvoza.Common.Dal.Commons.GetListSizeString(0, "", true, true));
                     sb.AppendLine("INTO [" + tbRowSizeQtyFinal + "]");
                     sb.AppendLine("FROM [" + tbRowSizeQty + "]");
@@ -1089,7 +1088,7 @@ namespace Torvoza.Kingshop.NewDal
                     sb.AppendLine("INTO [" + tbBarCodeQty + "]");
                     sb.AppendLine("FROM [" + tbColSizeQty + "] A");
                     sb.AppendLine("INNER JOIN BarCode B ON A.Goods_No=B.Goods_no AND A.ColorID=B.ColorID AND A.Long=B.Long AND A.Size=B.Size");
-                    sb.AppendLine("WHERE Exists (SELECT 1 FROM KS2_OnlineGoods C WHERE B.BarCode=C.Barcode AND A.KSCustomer_ID=C.KSCustomer_ID )");
+                    sb.AppendLine("WHERE Exists (SELECT 1 FROM [" + tbOnLineGoods + "] C WHERE B.BarCode=C.Barcode )");
                     sb.AppendLine("");
                     sb.AppendLine("CREATE CLUSTERED INDEX IX_" + tbBarCodeQty + " ON [" + tbBarCodeQty + "](Barcode)");
                     using (dbCmd = db.GetSqlStringCommand(sb.ToString()))
@@ -1956,13 +1955,13 @@ namespace Torvoza.Kingshop.NewDal
            
             sb.AppendLine("INSERT INTO [KS2_MultiPointOnlineGoods](KSCustomer_ID,OnlineArea_ID,Barcode,WebGoods_No,WebGoods_Name,Heavy,WebGoodsNum ");
             sb.AppendLine("                            ,WebBarcodeNum,WebQuantity,GoodsStatus,CanAutoOnSale");
-            sb.AppendLine("                            ,Price,ListTime,IsFenxiao,IsGongxiao,Properties");
+            sb.AppendLine("                            ,Price,ListTime,IsFenxiao,IsGongxiao,Properties,LastSyncQuantity");
             sb.AppendLine("                            )");
             // An empty listing number falls back to the barcode so the key column is never blank.
             sb.AppendLine("SELECT DISTINCT KSCustomer_ID,OnlineArea_ID, a.Barcode, WebGoods_No,WebGoods_Name,Heavy, (CASE WHEN ISNULL(a.WebGoodsNum, '') = '' THEN a.Barcode ELSE a.WebGoodsNum END) WebGoodsNum");
 
             sb.AppendLine("       ,WebBarcodeNum,WebQuantity,GoodsStatus,CanAutoOnSale");
-            sb.AppendLine("       ,Price,ListTime,IsFenxiao,IsGongxiao,Properties");            
+            sb.AppendLine("       ,Price,ListTime,IsFenxiao,IsGongxiao,Properties,LastSyncQuantity");            
             sb.AppendLine("FROM "+ tbMultiPointOnlineGoods + " a");
             using (DbCommand dbCmd = db.GetSqlStringCommand(sb.ToString()))
             {
@@ -2121,30 +2120,30 @@ namespace Torvoza.Kingshop.NewDal
                         {
                             continue;
                         }
-                        string size = ConvertService.ConvertToString(json["尺码"]).Trim();
+                        string size = ConvertService.ConvertToString(json["尺码"]).Trim().Replace("'", "''");
                         if (!string.IsNullOrEmpty(size))
                         {
                             // The filter is a DataTable.Select expression built by string
-                            // concatenation. A quote inside a property value makes Select throw.
+                            // concatenation, so quotes in the values are doubled.
                             selectWhere += " AND Size='" + size + "'";
                         }
-                        string color = ConvertService.ConvertToString(json["颜色"]).Trim();
+                        string color = ConvertService.ConvertToString(json["颜色"]).Trim().Replace("'", "''");
                         if (!string.IsNullOrEmpty(color))
                         {
                             // The colour may be given as a code or as a name, so both ColorID and
                             // Color are tested.
                             selectWhere += " AND (ColorID='" + color + "' OR Color='" + color + "')";//如果网站名称是直接写颜色名的，卡在条码表查询不出来
                         }
-                        string longs = ConvertService.ConvertToString(json["内长"]).Trim();
+                        string longs = ConvertService.ConvertToString(json["内长"]).Trim().Replace("'", "''");
                         if (!string.IsNullOrEmpty(longs))
                         {
                             selectWhere += " AND [long]='" + longs + "'";
                         }
-                        selectWhere += " AND WebGoods_No='" + ConvertService.ConvertToString(item["WebGoods_No"]).Trim() + "' ";
+                        selectWhere += " AND WebGoods_No='" + ConvertService.ConvertToString(item["WebGoods_No"]).Trim().Replace("'", "''") + "' ";
                     }
                     else
                     {
-                        selectWhere += " AND WebGoods_No='" + ConvertService.ConvertToString(item["WebGoods_No"]).Trim() + "' ";
+                        selectWhere += " AND WebGoods_No='" + ConvertService.ConvertToString(item["WebGoods_No"]).Trim().Replace("'", "''") + "' ";
                     }
                     // When several barcodes match, the first one returned wins.
                     var cols = allGoodsata.Select(selectWhere);
