@@ -251,7 +251,7 @@ namespace Torvoza.Kingshop.NewDal
                         string tWebBarcodeNum = ConvertService.ConvertToString(dr["WebBarcodeNum"]);
                         // Each entry must supply TimeEffect, TimeDesc and StepStockQuantity. An
                         // entry without them comes through as the converter's default value.
-                        var timeStocksTable = Torvoza.Kingshop.Commons.UstomConvert.JsonToDataTable(ConvertService.ConvertToString(dr["multiTimeStocksData"]), "");
+                        var timeStocksTable = Torvoza.Kingshop.Commons.CustomConvert.JsonToDataTable(ConvertService.ConvertToString(dr["multiTimeStocksData"]), "");
                         foreach (DataRow tr in timeStocksTable.Rows)
                         {
                             var dr2 = dt.NewRow();

@@ -6,7 +6,7 @@ namespace Torvoza.Kingshop.Commons
     /// <summary>
     /// 转换公用
     /// </summary>
-    public static class UstomConvert
+    public static class CustomConvert
     {
         /// <summary>
         /// JSON对象数组转DataTable
