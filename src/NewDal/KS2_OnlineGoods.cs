@@ -2089,14 +2089,14 @@ namespace Torvoza.Kingshop.NewDal
                 sb.AppendLine("select A.Goods_no,A.ColorID,A.Long,A.Size,A.BarCode,CA.WebGoods_No,VGC.Color from BarCode A ");
                 sb.AppendLine("INNER JOIN  [" + tbOnlineGoods + "] CA on A.Goods_no=CA.Goods_No ");
                 sb.AppendLine("LEFT JOIN vGoodsColor VGC ON A.Goods_No = VGC.Goods_No AND A.ColorID = VGC.ColorID ");
-                DataTable allGoodsata;
+                DataTable allGoodsData;
                 using (dbCmd = db.GetSqlStringCommand(sb.ToString()))
                 {
                     dbCmd.Connection = conn;
-                    allGoodsata= db.ExecuteDataSet(dbCmd).Tables[0];
+                    allGoodsData= db.ExecuteDataSet(dbCmd).Tables[0];
                 }
                 // When no local barcode matches any goods number, the rows are left as they were.
-                if(allGoodsata == null || !(allGoodsata.Rows.Count > 0))
+                if(allGoodsData == null || !(allGoodsData.Rows.Count > 0))
                 {
                     return;
                 }
@@ -2146,14 +2146,14 @@ namespace Torvoza.Kingshop.NewDal
                         selectWhere += " AND WebGoods_No='" + ConvertService.ConvertToString(item["WebGoods_No"]).Trim().Replace("'", "''") + "' ";
                     }
                     // When several barcodes match, the first one returned wins.
-                    var cols = allGoodsata.Select(selectWhere);
-                    if(cols.Length != 0 ) 
+                    var matchedRows = allGoodsData.Select(selectWhere);
+                    if(matchedRows.Length != 0 ) 
                     {
-                        item["Goods_no"] = cols[0]["Goods_no"];
-                        item["ColorID"] = cols[0]["ColorID"];
-                        item["Long"] = cols[0]["Long"];
-                        item["Size"] = cols[0]["Size"];
-                        item["BarCode"] = cols[0]["BarCode"];
+                        item["Goods_no"] = matchedRows[0]["Goods_no"];
+                        item["ColorID"] = matchedRows[0]["ColorID"];
+                        item["Long"] = matchedRows[0]["Long"];
+                        item["Size"] = matchedRows[0]["Size"];
+                        item["BarCode"] = matchedRows[0]["BarCode"];
                     }
                 }
             }
@@ -2502,11 +2502,11 @@ namespace Torvoza.Kingshop.NewDal
                     // from any existing listing, so the original time survives a resave.
                     if (!data.Tables[0].Columns.Contains("UpdateTime"))
                     {
-                        DataColumn septime = new DataColumn();
-                        septime.ColumnName = "UpdateTime";
-                        septime.DataType = typeof(DateTime);
-                        septime.DefaultValue = DateTime.Now;
-                        data.Tables[0].Columns.Add(septime);
+                        DataColumn updateTime = new DataColumn();
+                        updateTime.ColumnName = "UpdateTime";
+                        updateTime.DataType = typeof(DateTime);
+                        updateTime.DefaultValue = DateTime.Now;
+                        data.Tables[0].Columns.Add(updateTime);
                     }//时间赋值
                     // Staging happens before the transaction starts. The staged table is not
                     // dropped here.
