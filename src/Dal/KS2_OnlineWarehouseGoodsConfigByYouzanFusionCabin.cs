@@ -54,7 +54,7 @@ namespace Torvoza.Kingshop.Dal
                     // The channel id is bound a second time as @JoinKSCustomer_ID because the
                     // customer join needs it in the ON clause; without a channel id the join
                     // matches nothing and the result is empty.
-                    string customerID = Convert.ToString(findHelper.GetDataByID("KSCustomer_ID")) ?? string.Empty;
+                    string customerID = findHelper.GetDataByID("KSCustomer_ID") ?? string.Empty;
 
                     sbSQL.Length = 0; 
                     sbSQL.AppendLine("SELECT CAST(0 AS BIT) AS Selected, KSC.KSCustomer_ID, R.WarehouseID, R.WarehouseNo, R.WarehouseName");

@@ -1520,7 +1520,6 @@ namespace Torvoza.Kingshop.NewDal
         /// <returns></returns>
         private string AMGoodsConvertColorSize(DataTable dtAM, DbConnection conn)
         {           
-            string tbAMOnLineGoodsTemp = string.Empty;
             try
             {
                 DataTable dtTemp = new DataTable();
@@ -1554,8 +1553,7 @@ namespace Torvoza.Kingshop.NewDal
                     }
                 }
                
-                tbAMOnLineGoodsTemp = DatabaseService.DataTableToSqlTmpTable(DatabaseService.NewDatabase(), conn, dtTemp);
-                return tbAMOnLineGoodsTemp;
+                return DatabaseService.DataTableToSqlTmpTable(DatabaseService.NewDatabase(), conn, dtTemp);
             }
             catch (Exception ex)
             {
